@@ -154,8 +154,14 @@ internal static class IxvetoScreenSetup
             window.FormBorderStyle = FormBorderStyle.FixedDialog;
             window.MaximizeBox = false;
             window.MinimizeBox = false;
-            // With no close button, the window cannot be dismissed while the installer runs.
+            // With no close button, and a person's close (such as Alt+F4) refused below, the window
+            // cannot be dismissed while the installer runs.
             window.ControlBox = false;
+            window.FormClosing += delegate(object sender, FormClosingEventArgs e)
+            {
+                if (e.CloseReason == CloseReason.UserClosing && process != null && !process.HasExited)
+                    e.Cancel = true;
+            };
             window.ShowInTaskbar = true;
 
             Label label = new Label();
