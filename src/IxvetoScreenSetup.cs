@@ -131,7 +131,6 @@ internal static class IxvetoScreenSetup
             // the folder in TEMP.
             if (helperExe != Application.ExecutablePath)
             {
-                // Remove the throwaway copy of the helper.
                 try { Directory.Delete(helperDir, true); } catch (Exception) { }
             }
         }
